@@ -1,0 +1,34 @@
+using SeldeNex.Enums;
+
+namespace SeldeNex.Interfaces
+{
+    /// <summary>
+    /// SendPacket returns no data. Replies arrive as raw bytes through OnRecived, and state changes
+    /// arrive through OnStateChanged.
+    /// </summary>
+    public interface IBluetoothManager : IDisposable
+    {
+        BluetoothDeviceInfo SelectedDeviceInfo { get; }
+
+        BluetoothConnectionState ConnectionState { get; }
+
+        event Action<BluetoothStateChangedEventArgs> OnStateChanged;
+
+        event Action<byte[]> OnRecived;
+
+        event Action<byte[]> OnShooterProRecived;
+
+        event Action<BluetoothDeviceInfo> OnDiscovered;
+
+        event Action<string> OnError;
+
+
+
+        ICollection<BluetoothDeviceInfo> GetDevices();
+        void Connect(BluetoothDeviceInfo deviceInfo);
+        Task ConnectToDeviceAsync(BluetoothDeviceInfo dev);
+        Task Disconnect();
+        Task SendPacket(byte[] data);
+
+    }
+}

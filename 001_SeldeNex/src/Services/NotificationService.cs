@@ -1,0 +1,6 @@
+namespace SeldeNex.Services;
+
+public class NotificationService
+{
+    public event Action<string>? OnNotify;
+}
