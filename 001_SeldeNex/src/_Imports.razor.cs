@@ -8,7 +8,6 @@ using Microsoft.JSInterop;
 using SeldeNex;
 using SeldeNex.Shared;
 using Microsoft.AspNetCore.Components.WebView.Maui;
-using Android.Icu.Text;
 using SeldeNex.Pages;
 
 namespace SeldeNex

@@ -138,11 +138,13 @@ namespace SeldeNex.Helpers
         /// <summary>
         /// Both entries are runtime permissions, so RequestAsync prompts for them together.
         /// </summary>
+#if ANDROID
         public override (string androidPermission, bool isRuntime)[] RequiredPermissions => [
 
         (Manifest.Permission.BluetoothScan, true),
             (Manifest.Permission.BluetoothConnect, true),
         ];
+#endif
 
     }
 }

@@ -1,4 +1,3 @@
-using Android.Webkit;
 using SeldeNex.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.AspNetCore.Components.Forms;
 using SeldeNex.Models;
-using SeldeNex.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Maui.Storage;
