@@ -1,0 +1,9 @@
+namespace SeldeNex.Enums
+{
+    public enum BluetoothConnectionState
+    {
+        Connected,
+        Disconnected,
+        ErrorOccured
+    }
+}
