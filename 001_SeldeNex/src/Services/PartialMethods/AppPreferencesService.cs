@@ -1,38 +1,50 @@
 using SeldeNex.Data;
 using SeldeNex.Enums;
+using Newtonsoft.Json;
 using static Android.Provider.Settings;
 
 namespace SeldeNex.Services.PartialMethods;
 
 public class AppPreferencesService
 {
+    public const string MeteoSettingsKey = "meteo_settings";
+    private const string DevicesKey = "local_devices";
+    private const string LastDeviceKey = "last_device";
+
     public static void Init(object window)
     {
     }
 
     public ICollection<DeviceEntity> GetLocalDevices()
     {
-        return [];
+        return JsonConvert.DeserializeObject<List<DeviceEntity>>(Preferences.Get(DevicesKey, "[]")) ?? [];
     }
 
+    /// <summary>
+    /// Adds the device to the saved ones (replacing one with its address) and remembers it as the
+    /// last one.
+    /// </summary>
     public void SaveLastDevice(DeviceEntity device)
     {
-
+        var devices = GetLocalDevices().Where(d => d.Address != device.Address).Append(device).ToList();
+        Preferences.Set(DevicesKey, JsonConvert.SerializeObject(devices));
+        Preferences.Set(LastDeviceKey, JsonConvert.SerializeObject(device));
     }
 
     public DeviceEntity GetLastDevice()
     {
-        return new DeviceEntity();
+        return JsonConvert.DeserializeObject<DeviceEntity>(Preferences.Get(LastDeviceKey, "")) ?? new DeviceEntity();
     }
 
     public void ClearAllDevice()
     {
-
+        Preferences.Remove(DevicesKey);
+        Preferences.Remove(LastDeviceKey);
     }
 
     public string GetMeteoSettings()
     {
-        return "";
+        return Preferences.Get(MeteoSettingsKey, "");
     }
 
     public void ChangeTheme(ThemeEnum theme)
