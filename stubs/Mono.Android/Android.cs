@@ -325,6 +325,9 @@ namespace Android.App
         {
         }
 
+        /// <summary>What Android does to create the activity: runs its OnCreate.</summary>
+        public void PerformCreate(Android.OS.Bundle? savedInstanceState) => OnCreate(savedInstanceState);
+
         /// <summary>The stand-in phone grants what is asked and answers through the callback.</summary>
         public void RequestPermissions(string[] permissions, int requestCode)
         {

@@ -1,0 +1,12 @@
+// Stand-in for Android starting the app: creates MainApplication and runs its OnCreate (which
+// builds the MAUI app), then creates MainActivity and runs its OnCreate, as Android does; the
+// activity's page shows the BlazorWebView, served to a browser. Runs until stopped.
+using Android.Runtime;
+
+var application = new SeldeNex.MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
+application.OnCreate();
+
+var activity = new SeldeNex.MainActivity();
+activity.PerformCreate(null);
+
+await Task.Delay(Timeout.Infinite);
