@@ -19,6 +19,17 @@ internal static class TestDevice
         Environment.SetEnvironmentVariable("SELDENEX_DATA_DIR", Directory.CreateTempSubdirectory("seldenex-tests").FullName);
         Environment.SetEnvironmentVariable("SELDENEX_CONVERTER", Path.Combine(AppContext.BaseDirectory, "test-converter.json"));
         Microsoft.Maui.StandInDevice.Install(typeof(MainApplication).Assembly);
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+    }
+
+    /// <summary>Scans with the manager and connects it to the stand-in converter.</summary>
+    public static async Task ConnectAsync(SeldeNex.Models.MeteoManager manager)
+    {
+        BluetoothDeviceInfo? found = null;
+        manager.OnDiscovered += d => found = d;
+        manager.Connect();
+        await manager.ConnectToDeviceAsync(await WaitFor(() => found));
+        await WaitFor(() => manager.Meteos.Count == 2 ? "" : null);
     }
 
     public static async Task<T> WaitFor<T>(Func<T?> probe, int timeoutMs = 15000) where T : class

@@ -36,6 +36,10 @@ namespace SeldeNex.Models
             // returns; GetClockSrc depends on that.
             StartMeteoManager();
 
+            // The theme chosen on the stations screen is restored at start.
+            if (Enum.TryParse<ThemeEnum>(MeteoManager.MeteoAppSettings.ThemeName, out var theme))
+                ChangeTheme(theme);
+
             // Not awaited: the constructor returns before the fetch finishes, and an exception
             // from it is not observed here.
             InitInternetMeteoDebugAsync();       
