@@ -17,6 +17,12 @@ public class StartupUpdatePage : ComponentBase, IDisposable
     private const string ServerBaseUrl = "https://app.updates.example/";
 
     /// <summary>
+    /// The update server: ServerBaseUrl, unless the setting SELDENEX_UPDATE_SERVER names another.
+    /// </summary>
+    public static string UpdateServerBaseUrl
+        => Environment.GetEnvironmentVariable("SELDENEX_UPDATE_SERVER") is { Length: > 0 } url ? url : ServerBaseUrl;
+
+    /// <summary>
     /// Replaced as a whole by each StateChanged event. Until the first event it holds a default
     /// state.
     /// </summary>
@@ -253,7 +259,7 @@ public class StartupUpdatePage : ComponentBase, IDisposable
 
         var options = new AppUpdaterClientOptions
         {
-            BaseUrl = ServerBaseUrl
+            BaseUrl = UpdateServerBaseUrl
         };
 
         _flow = MauiAppUpdaterFactory.CreateFlow(options);
