@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Microsoft.AspNetCore.Components.WebView.Maui
@@ -43,7 +44,10 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
         /// <summary>The address the app is served at, once started.</summary>
         public Uri? Address { get; private set; }
 
-        /// <summary>Serves the host page's folder and the root components until the process ends.</summary>
+        /// <summary>Ends when the server has stopped (on SIGINT or SIGTERM), once started.</summary>
+        public Task Stopped { get; private set; } = Task.CompletedTask;
+
+        /// <summary>Serves the host page's folder and the root components until the server stops.</summary>
         public void Start(IServiceProvider services)
         {
             var hostPage = HostPage ?? "wwwroot/index.html";
@@ -71,7 +75,8 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 await using var manager = new SocketWebViewManager(services, baseUri, files, pageName, socket);
                 foreach (var root in RootComponents)
                     await manager.Dispatcher.InvokeAsync(() => manager.AddRootComponentAsync(root.ComponentType!, root.Selector!, ParameterView.Empty));
-                await manager.RunAsync(context.RequestAborted);
+                using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, app.Lifetime.ApplicationStopping);
+                await manager.RunAsync(ended.Token);
             }));
             app.Run(async context =>
             {
@@ -95,6 +100,7 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 }
             });
             app.StartAsync().GetAwaiter().GetResult();
+            Stopped = app.WaitForShutdownAsync();
 
             Address = baseUri;
             Console.WriteLine($"SeldeNex is served at {baseUri}");
