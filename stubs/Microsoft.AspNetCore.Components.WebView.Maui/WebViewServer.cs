@@ -1,7 +1,8 @@
 // Stand-in for the phone's web view under BlazorWebView: a real WebViewManager over the app's own
 // services serves the app on 127.0.0.1 (port SELDENEX_PORT, default 5080) to any browser. The host
 // page gets a shim that carries the WebViewManager's messages over a WebSocket
-// (window.external.sendMessage / receiveMessage) and calls Blazor.start().
+// (window.external.sendMessage / receiveMessage) and calls Blazor.start(); a hidden frame that loads
+// until the first render holds the page's load event, so a headless screenshot shows the app.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -21,6 +22,10 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
             <script>
             (function () {
               var socket = new WebSocket('ws://' + location.host + '/_webview'), receivers = [], pending = [], started = false;
+              var hold = document.createElement('iframe');
+              hold.src = '/_hold';
+              hold.hidden = true;
+              document.documentElement.appendChild(hold);
               window.external = {
                 sendMessage: function (m) { if (socket.readyState === 1) socket.send(m); else pending.push(m); },
                 receiveMessage: function (callback) { receivers.push(callback); }
@@ -32,10 +37,11 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 Blazor.start();
               }
               socket.onopen = start;
-              window.addEventListener('load', start);
+              document.addEventListener('DOMContentLoaded', start);
               socket.onmessage = function (e) {
                 if (e.data.indexOf('__navigate:') === 0) { location.href = e.data.substring(11); return; }
                 receivers.forEach(function (callback) { callback(e.data); });
+                if (e.data.indexOf('["RenderBatch"') > 0) hold.remove();
               };
             })();
             </script>
@@ -78,6 +84,9 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
                 using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, app.Lifetime.ApplicationStopping);
                 await manager.RunAsync(ended.Token);
             }));
+            // The page's hidden frame: answered when the page removes it, after 10 s or when the server stops.
+            ((IApplicationBuilder)app).Map("/_hold", holdApp => holdApp.Run(context =>
+                Task.Delay(10000, context.RequestAborted).WaitAsync(app.Lifetime.ApplicationStopping).ContinueWith(_ => { })));
             app.Run(async context =>
             {
                 if (!content.TryServe(baseUri + context.Request.Path.Value!.TrimStart('/'), out var status, out var body, out var headers))
