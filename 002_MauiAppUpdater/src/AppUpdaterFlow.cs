@@ -41,6 +41,10 @@ public sealed class AppUpdaterFlow
         {
             return Fail("Ошибка сети при проверке обновления.", UpdateErrorCode.Network, ex, request);
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             return Fail("Ошибка проверки обновления.", UpdateErrorCode.Unknown, ex, request);
@@ -223,7 +227,15 @@ public sealed class AppUpdaterFlow
             });
         });
 
-        var download = await _client.DownloadUpdateAsync(descriptor, progress, cancellationToken);
+        UpdateInstallPreparationResult download;
+        try
+        {
+            download = await _client.DownloadUpdateAsync(descriptor, progress, cancellationToken);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            return Fail("Не удалось скачать APK.", UpdateErrorCode.DownloadFailed, ex);
+        }
         if (!download.IsSuccess || string.IsNullOrWhiteSpace(download.ApkPath))
         {
             var message = download.ErrorMessage ?? "Не удалось скачать APK.";
@@ -328,7 +340,7 @@ public sealed class AppUpdaterFlow
         return Publish(new UpdateFlowState
         {
             Stage = UpdateFlowStage.Failed,
-            Message = message,
+            Message = exception is null ? message : $"{message} {exception.Message}",
             ErrorCode = errorCode,
             Request = request ?? _lastRequest,
             CheckResponse = _lastCheck,

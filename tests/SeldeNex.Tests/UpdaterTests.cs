@@ -114,6 +114,20 @@ public class UpdateFlowTests
     }
 
     [Fact]
+    public async Task Download_NetworkError_Fails()
+    {
+        var flow = new AppUpdaterFlow(new AppUpdaterClient(new HttpClient(new StubHandler(request => request.RequestUri!.AbsolutePath == "/a.apk"
+            ? throw new HttpRequestException("Connection refused")
+            : StubHandler.Json("""{"appId":"com.seldenex.cyclone","hasUpdate":true,"latestVersionCode":31,"apkUrl":"http://127.0.0.1:1/a.apk"}""")))
+        { BaseAddress = new Uri("http://127.0.0.1:1/") }));
+        await flow.CheckAsync(Request);
+
+        var state = await flow.DownloadAndInstallAsync();
+
+        Assert.Equal((UpdateFlowStage.Failed, UpdateErrorCode.DownloadFailed), (state.Stage, state.ErrorCode));
+    }
+
+    [Fact]
     public async Task Check_ServerError_FailsWithNetwork()
     {
         var flow = new AppUpdaterFlow(new AppUpdaterClient(new HttpClient(new StubHandler(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError)))
