@@ -31,7 +31,7 @@ public class StartupUpdatePage : ComponentBase, IDisposable
     private AppUpdaterFlow? _flow;
     /// <summary>
     /// Starts true so the first render shows the spinner before the check begins. It is reset only
-    /// after CheckAsync returns.
+    /// after CheckAsync returns or throws; a throw shows the failure.
     /// </summary>
     private bool _isChecking = true;
     private bool _disposed;
@@ -157,7 +157,7 @@ public class StartupUpdatePage : ComponentBase, IDisposable
                 builder.AddAttribute(61, "class", "flex justify-between text-sm mb-2");
                 builder.AddMarkupContent(62, "<span>Загрузка обновления</span>\r\n                            ");
                 builder.OpenElement(63, "span");
-                builder.AddContent(64, $"{Math.Round(_state.Progress.Value * 100d, 0)}%");
+                builder.AddContent(64, $"{Math.Round(_state.Progress.GetValueOrDefault() * 100d, 0)}%");
                 builder.CloseElement();
                 builder.CloseElement();
 
@@ -296,7 +296,7 @@ public class StartupUpdatePage : ComponentBase, IDisposable
         }
         catch (Exception)
         {
-            throw;
+            _state = new UpdateFlowState { Stage = UpdateFlowStage.Failed };
         }
 
         _isChecking = false;
