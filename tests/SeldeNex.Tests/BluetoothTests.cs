@@ -33,6 +33,14 @@ public class BluetoothTests
         Assert.Equal(new byte[] { 0x01, 36, 0, 0xda, 0xa5, 0x13, 0xd6, 0xcb, 0x65, 2, 3 }, reply[..11]);
         Assert.Equal(9, reply[8 + 2 + 17]);
 
+        // Connecting again to the converter that is still connected subscribes anew: replies still arrive.
+        connected = new TaskCompletionSource();
+        await manager.ConnectToDeviceAsync(device);
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        lock (packets) packets.Clear();
+        await manager.SendPacket(MeteoProtocol.COMMAND_101());
+        Assert.Equal(44, (await TestDevice.WaitFor(() => { lock (packets) return packets.FirstOrDefault(); })).Length);
+
         await manager.Disconnect();
         manager.Dispose();
     }

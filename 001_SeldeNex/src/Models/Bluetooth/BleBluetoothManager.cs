@@ -128,6 +128,11 @@ namespace SeldeNex.Models.Bluetooth
                     allowDuplicatesKey: false,
                     cancellationToken: cts.Token);
             }
+            catch (Exception)
+            {
+                OnError?.Invoke("Не удалось начать поиск устройств.");
+                OnStateChanged?.Invoke(new BluetoothStateChangedEventArgs(BluetoothConnectionState.ErrorOccured));
+            }
             finally
             {
                 cts.Dispose();
@@ -156,11 +161,12 @@ namespace SeldeNex.Models.Bluetooth
 
                 // Проверяем, подключён ли уже устройство
                 var ble_test = _adapter.ConnectedDevices.FirstOrDefault(c => c.Id.ToString() == dev.Address);
-                // If the device is already connected, only Connected is raised; _bleDevice and the
-                // subscription are left as they are.
+                // If the device is already connected, it is taken as connected again: the handler
+                // subscribes to its characteristic anew and then raises Connected.
                 if (ble_test != null)
                 {
-                    OnStateChanged?.Invoke(new BluetoothStateChangedEventArgs(BluetoothConnectionState.Connected));
+                    _bleDevice = ble_test;
+                    AdapterOnDeviceConnected(_adapter, new DeviceEventArgs { Device = ble_test });
                     return;
                 }
                 // Address holds the Plugin.BLE device Id as a Guid string (see
@@ -178,8 +184,8 @@ namespace SeldeNex.Models.Bluetooth
         {
             // Сброс буферов при ошибке
             _queue.Clear();
-            _buf.Clear();
-            _shooterProBuf.Clear();
+            _buf = new System.Collections.Generic.List<byte>();
+            _shooterProBuf = new System.Collections.Generic.List<byte>();
 
             if (_characteristic != null)
                 _characteristic.ValueUpdated -= CharacteristicOnValueUpdated;
@@ -211,8 +217,8 @@ namespace SeldeNex.Models.Bluetooth
         {
             // Сброс буферов при отключении
             _queue.Clear();
-            _buf.Clear();
-            _shooterProBuf.Clear();
+            _buf = new System.Collections.Generic.List<byte>();
+            _shooterProBuf = new System.Collections.Generic.List<byte>();
 
             if (_characteristic != null)
                 _characteristic.ValueUpdated -= CharacteristicOnValueUpdated;
