@@ -33,17 +33,20 @@ public class ToastControl : ComponentBase, IDisposable
 
     private async void TimerOnElapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
-        _counter--;
-        var key = _toastes.LastOrDefault();
-        if (key != null)
+        await InvokeAsync(() =>
         {
-            _toastes.Remove(key);
-        }
-        await InvokeAsync(StateHasChanged);
-        if (_counter <= 0)
-        {
-            _timer.Stop();
-        }
+            _counter--;
+            var key = _toastes.FirstOrDefault();
+            if (key != null)
+            {
+                _toastes.Remove(key);
+            }
+            StateHasChanged();
+            if (_counter <= 0)
+            {
+                _timer.Stop();
+            }
+        });
     }
 
     public async void Show(string message)
