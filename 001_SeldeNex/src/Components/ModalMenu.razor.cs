@@ -205,6 +205,7 @@ public class ModalMenu : ComponentBase
     public async void Open()
     {
         InitModel();
+        await InvokeAsync(StateHasChanged);
         await _JsRuntime.InvokeVoidAsync("modal_menu.open");
     }
 

@@ -10,7 +10,7 @@ namespace SeldeNex.Models
         private readonly object _lock = new object();
         /// <summary>
         /// Measurements older than this are dropped on each add and each average, so the average
-        /// covers at most the last five minutes of local clock time.
+        /// covers at most the last five minutes of UTC clock time.
         /// </summary>
         private readonly TimeSpan _retentionPeriod = TimeSpan.FromMinutes(5);
 
@@ -33,7 +33,7 @@ namespace SeldeNex.Models
 
         private void RemoveOldMeasurements()
         {
-            var cutoffTime = DateTime.Now - _retentionPeriod;
+            var cutoffTime = DateTime.UtcNow - _retentionPeriod;
             // Stops at the first entry still inside the window; this relies on timestamps never
             // decreasing along the list.
             while (_measurements.First != null &&
@@ -144,9 +144,9 @@ namespace SeldeNex.Models
 
         public WeatherMeasurement(double speed, double direction)
         {
-            // Uses local time, which matches the cutoff in RemoveOldMeasurements; the two must use
-            // the same clock.
-            Timestamp = DateTime.Now;
+            // Uses UTC, which matches the cutoff in RemoveOldMeasurements; the two must use the
+            // same clock.
+            Timestamp = DateTime.UtcNow;
             WindSpeed = speed;
             WindDirection = NormalizeMeteoDirection(direction);
         }

@@ -156,7 +156,7 @@ namespace SeldeNex.Pages
             };
             // Re-render first so the dialog opens showing the freshly copied values.
             await InvokeAsync(StateHasChanged);
-            var module = await _JsRuntime.InvokeAsync<IJSObjectReference>("import", "./Pages/AppSettingsModal.razor.js");
+            await using var module = await _JsRuntime.InvokeAsync<IJSObjectReference>("import", "./Pages/AppSettingsModal.razor.js");
             await module.InvokeVoidAsync("ShowAppSettings", "app_settings");
         }
 
@@ -169,7 +169,7 @@ namespace SeldeNex.Pages
                 ? "При переходе в режим Стрелок Про необходимо перезапустить приложение и конвертер.\nПриложение будет показывать такие же данные, как и в Стрелок Про."
                 : "Приложение переходит в стандартный режим работы.\nНеобходимо перезапустить приложение.";
 
-            var module = await _JsRuntime.InvokeAsync<IJSObjectReference>("import", "./Pages/AppSettingsModal.razor.js");
+            await using var module = await _JsRuntime.InvokeAsync<IJSObjectReference>("import", "./Pages/AppSettingsModal.razor.js");
             await module.InvokeVoidAsync("ShowModalById", "shooter_pro_mode_info");
         }
 

@@ -7,7 +7,7 @@ using Microsoft.JSInterop;
 namespace SeldeNex.Pages
 {
   [Route("/AuthPage")]
-  public class AuthPage: ComponentBase
+  public class AuthPage: ComponentBase, IAsyncDisposable
   {
     private const string PinInputMarkup =
       "<input type=\"text\" maxlength=\"1\" inputmode=\"numeric\" pattern=\"[0-9]*\" class=\"shadow-xs flex w-[64px] items-center justify-center rounded-lg border border-stroke bg-white p-2 text-center text-2xl font-medium text-gray-5 outline-none sm:text-4xl dark:border-dark-3 dark:bg-white/5\">";
@@ -79,6 +79,11 @@ namespace SeldeNex.Pages
           this._NavigationManager.NavigateTo("/UpdatePage/true", forceLoad: false);
         }
       }
+    }
+    public async ValueTask DisposeAsync()
+    {
+      if (this._jsModule != null)
+        await this._jsModule.DisposeAsync();
     }
     [Inject]
     private IJSRuntime _JsRuntime { get; set; } = default!; 

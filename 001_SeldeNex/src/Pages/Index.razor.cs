@@ -271,6 +271,7 @@ namespace SeldeNex.Pages
             _discoveredDevices.Clear();
             _isConnected = true;
             _isMyVisible = false;
+            StateHasChanged();
             await _AppManager.MeteoManager.DisconnectAsync();
             _AppManager.MeteoManager.Connect();
         }

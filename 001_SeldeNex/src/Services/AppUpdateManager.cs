@@ -62,7 +62,7 @@ public class AppUpdateManager
             using (var httpClient = new HttpClient())
             {
                 // Скачиваем файл обновления
-                HttpResponseMessage response = httpClient.GetAsync(apkUrl, HttpCompletionOption.ResponseHeadersRead).Result;
+                HttpResponseMessage response = await httpClient.GetAsync(apkUrl, HttpCompletionOption.ResponseHeadersRead);
                 response.EnsureSuccessStatusCode();
 
                 // Получаем общий размер файла

@@ -66,7 +66,7 @@ namespace SeldeNex.Models.Bluetooth
             {
                 // 10-byte header, then four 17-byte records for ids 0x01, 0x15, 0x16 and 0x17,
                 // giving 78 bytes in all.
-                var temp = new List<byte>([0x01, 0x24, 0, 0, 0, 0x02, 0, 0, 0x65, 04]);
+                var temp = new List<byte>([0x01, 0x4E, 0, 0, 0, 0x02, 0, 0, 0x65, 04]);
                 temp.AddRange(GetMeteoInfo(0x01, 0x65));
                 temp.AddRange(GetMeteoInfo(0x15, 0x65));
                 temp.AddRange(GetMeteoInfo(0x16, 0x65));
@@ -88,7 +88,7 @@ namespace SeldeNex.Models.Bluetooth
                 var period = data[9];
                 _timer = new Timer((state) =>
                 {
-                    var temp = new List<byte>([0x01, 0x0A, 0, 0, 0, 0x02, 00, 00, 0x66, 04]);
+                    var temp = new List<byte>([0x01, 0x4E, 0, 0, 0, 0x02, 00, 00, 0x66, 04]);
                     temp.AddRange(GetMeteoInfo(0x01, 0x66));
                     temp.AddRange(GetMeteoInfo(0x15, 0x66));
                     temp.AddRange(GetMeteoInfo(0x16, 0x66));
@@ -112,6 +112,7 @@ namespace SeldeNex.Models.Bluetooth
 
         public void Dispose()
         {
+            _timer?.Dispose();
         }
 
         /// <summary>
