@@ -41,11 +41,7 @@ public sealed class AppUpdaterFlow
         {
             return Fail("Ошибка сети при проверке обновления.", UpdateErrorCode.Network, ex, request);
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-            throw;
-        }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             return Fail("Ошибка проверки обновления.", UpdateErrorCode.Unknown, ex, request);
         }

@@ -44,10 +44,10 @@ public class UpdateFlowTests
 
     private static UpdateCheckRequest Request => new() { AppId = "com.seldenex.cyclone", CurrentVersionCode = 29, Platform = "android" };
 
-    /// <summary>A flow whose server offers version 31 with the given hash (or no update) and serves the APK.</summary>
-    private static AppUpdaterFlow Flow(bool hasUpdate, string sha256)
+    /// <summary>A flow whose server offers version 31 with the given hash (or no update) and serves the APK, unless it is unreachable.</summary>
+    private static AppUpdaterFlow Flow(bool hasUpdate, string sha256, bool apkUnreachable = false)
         => new(new AppUpdaterClient(new HttpClient(new StubHandler(request => request.RequestUri!.AbsolutePath == "/a.apk"
-            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Apk) }
+            ? apkUnreachable ? throw new HttpRequestException("Connection refused") : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Apk) }
             : StubHandler.Json($$"""{"appId":"com.seldenex.cyclone","hasUpdate":{{(hasUpdate ? "true" : "false")}},"latestVersionCode":31,"apkUrl":"http://127.0.0.1:1/a.apk","apkSha256":"{{sha256}}"}""")))
         { BaseAddress = new Uri("http://127.0.0.1:1/") }));
 
@@ -116,10 +116,7 @@ public class UpdateFlowTests
     [Fact]
     public async Task Download_NetworkError_Fails()
     {
-        var flow = new AppUpdaterFlow(new AppUpdaterClient(new HttpClient(new StubHandler(request => request.RequestUri!.AbsolutePath == "/a.apk"
-            ? throw new HttpRequestException("Connection refused")
-            : StubHandler.Json("""{"appId":"com.seldenex.cyclone","hasUpdate":true,"latestVersionCode":31,"apkUrl":"http://127.0.0.1:1/a.apk"}""")))
-        { BaseAddress = new Uri("http://127.0.0.1:1/") }));
+        var flow = Flow(true, Sha256(Apk), apkUnreachable: true);
         await flow.CheckAsync(Request);
 
         var state = await flow.DownloadAndInstallAsync();
