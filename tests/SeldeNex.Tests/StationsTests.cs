@@ -34,7 +34,8 @@ public class StationsTests
         Assert.Contains("Работает", card);
         Assert.Contains("Спит", page.FindAll("button").Single(b => b.TextContent.Contains("Метеомодуль 9")).TextContent);
 
-        page.FindAll("button").Single(b => b.TextContent.Contains("Метеомодуль 3")).Click();
+        // Found and clicked on the renderer's dispatcher, so no data render can replace the card in between.
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Метеомодуль 3")).Click());
 
         Assert.Equal(3, appManager.SelectedMeteo!.Id);
         Assert.EndsWith("/station_detail", context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
