@@ -80,8 +80,8 @@ namespace SeldeNex.Models.Bluetooth
             _deviceInfo = deviceInfo;
             _characteristic = null;
 
-            // Проверяем разрешения используя CheckAndrdPermissionStatus
-            if (!await SeldeNex.Helpers.CheckAndrdPermissionStatus.CheckBluetooth())
+            // Проверяем разрешения используя CheckAndroidPermissionStatus
+            if (!await SeldeNex.Helpers.CheckAndroidPermissionStatus.CheckBluetooth())
             {
                 if (Application.Current?.MainPage != null)
                     await Application.Current.MainPage.DisplayAlert(

@@ -2,7 +2,7 @@ using Android;
 
 namespace SeldeNex.Helpers
 {
-    public static class CheckAndrdPermissionStatus
+    public static class CheckAndroidPermissionStatus
     {
         /// <summary>
         /// Non-Android platforms return true without asking.
