@@ -61,7 +61,7 @@ public class MeteoManagerTests
         var manager = new MeteoManager(device);
 
         manager.SleepSlave(0x16);
-        manager.SleepOfSlave(0x16);
+        manager.WakeSlave(0x16);
 
         Assert.Equal(new[] { ((byte)0x6D, (byte)0x16), ((byte)0x6E, (byte)0x16) }, device.Commands());
     }
@@ -156,7 +156,7 @@ public class MeteoManagerTests
         manager.SleepSlave(3);
         await TestDevice.WaitFor(() => { lock (responses) return responses.Contains(0x6D) ? "" : null; });
         await TestDevice.WaitFor(() => module.IsEnabled ? null : "");
-        manager.SleepOfSlave(3);
+        manager.WakeSlave(3);
         await TestDevice.WaitFor(() => { lock (responses) return responses.Contains(0x6E) ? "" : null; });
         await TestDevice.WaitFor(() => module.IsEnabled ? "" : null);
 

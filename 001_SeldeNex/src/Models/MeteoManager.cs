@@ -89,7 +89,7 @@ namespace SeldeNex.Models
         public void SleepSlave(byte id) => _bluetoothManager.SendPacket(MeteoProtocol.COMMAND_109(id));
 
         /// <summary>Wakes the module.</summary>
-        public void SleepOfSlave(byte id) => _bluetoothManager.SendPacket(MeteoProtocol.COMMAND_110(id));
+        public void WakeSlave(byte id) => _bluetoothManager.SendPacket(MeteoProtocol.COMMAND_110(id));
 
         public void SaveSettings() => SaveSettings(MeteoAppSettings);
 

@@ -29,7 +29,7 @@ namespace SeldeNex.Pages
         [Inject] private AppManager _AppManager { get; set; } = default!;
 
         private static bool _startupUpdateGateHandled;
-        private bool _isConnected = false;
+        private bool _isScanning = false;
         private List<BDIViewModel> _myDevices = [];
         private readonly List<BDIViewModel> _discoveredDevices = [];
         private bool _isMyVisible = true;
@@ -63,7 +63,7 @@ namespace SeldeNex.Pages
 
             builder.OpenElement(12, "div");
             builder.AddAttribute(13, "class", "min-[800px]:my-auto flex flex-col items-center");
-            if (!_isConnected)
+            if (!_isScanning)
             {
                 builder.OpenElement(14, "button");
                 builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Handle_ClickDiscovery));
@@ -196,7 +196,7 @@ namespace SeldeNex.Pages
                 builder.CloseElement();
                 builder.CloseElement();
             }
-            if (!_discoveredDevices.Any() && _isConnected)
+            if (!_discoveredDevices.Any() && _isScanning)
             {
                 builder.AddMarkupContent(85, "<div class=\"text-center text-sm text-gray-500 py-4\">Поиск устройств...</div>");
             }
@@ -230,11 +230,11 @@ namespace SeldeNex.Pages
 
             if (_AppManager.MeteoManager.ConnectionState == BluetoothConnectionState.Connected)
             {
-                this._isConnected = true;
+                this._isScanning = true;
                 
                 await _AppManager.MeteoManager.DisconnectAsync();
                 
-                this._isConnected = false;
+                this._isScanning = false;
             }
 
             StateHasChanged();
@@ -269,7 +269,7 @@ namespace SeldeNex.Pages
                 return;
 
             _discoveredDevices.Clear();
-            _isConnected = true;
+            _isScanning = true;
             _isMyVisible = false;
             StateHasChanged();
             await _AppManager.MeteoManager.DisconnectAsync();
@@ -284,7 +284,7 @@ namespace SeldeNex.Pages
             }
             else
             {
-                _isConnected = false;
+                _isScanning = false;
                 _myDevices.ForEach(c => c.IsConnecting = false);
                 InvokeAsync(StateHasChanged);
             }

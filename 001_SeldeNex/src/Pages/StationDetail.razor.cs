@@ -891,7 +891,7 @@ namespace SeldeNex.Pages
             }
             else
             {
-                _AppManager.MeteoManager.SleepOfSlave(item.Id);
+                _AppManager.MeteoManager.WakeSlave(item.Id);
             }
         }
 

@@ -160,13 +160,13 @@ namespace SeldeNex.Models.Bluetooth
                 var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
                 // Проверяем, подключён ли уже устройство
-                var ble_test = _adapter.ConnectedDevices.FirstOrDefault(c => c.Id.ToString() == dev.Address);
+                var connectedDevice = _adapter.ConnectedDevices.FirstOrDefault(c => c.Id.ToString() == dev.Address);
                 // If the device is already connected, it is taken as connected again: the handler
                 // subscribes to its characteristic anew and then raises Connected.
-                if (ble_test != null)
+                if (connectedDevice != null)
                 {
-                    _bleDevice = ble_test;
-                    AdapterOnDeviceConnected(_adapter, new DeviceEventArgs { Device = ble_test });
+                    _bleDevice = connectedDevice;
+                    AdapterOnDeviceConnected(_adapter, new DeviceEventArgs { Device = connectedDevice });
                     return;
                 }
                 // Address holds the Plugin.BLE device Id as a Guid string (see
