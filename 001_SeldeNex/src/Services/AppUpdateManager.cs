@@ -18,18 +18,12 @@ public class AppUpdateManager
                 return null;
             }
 
-            using HttpClient c = new HttpClient();
-            var resp = await c.GetAsync(url).ConfigureAwait(false);
-            if (resp.IsSuccessStatusCode)
+            using HttpClient httpClient = new HttpClient();
+            var response = await httpClient.GetAsync(url).ConfigureAwait(false);
+            if (response.IsSuccessStatusCode)
             {
-                var riseContent = await resp.Content.ReadAsStringAsync();
-                var riseApp = JsonConvert.DeserializeObject(riseContent, typeof(AppUpdateModel)) as AppUpdateModel;
-                if (riseApp == null)
-                {
-                    return null;
-                }
-                return riseApp;
-
+                var content = await response.Content.ReadAsStringAsync();
+                return JsonConvert.DeserializeObject<AppUpdateModel>(content);
             }
             return null;
         }
@@ -96,7 +90,7 @@ public class AppUpdateManager
                         // Если размер файла известен, обновляем прогресс
                         if (totalBytes > 0)
                         {
-                            var percentRead = ((double)totalRead / (double)totalBytes) * 100;
+                            var percentRead = ((double)totalRead / totalBytes) * 100;
                             progress.Report(percentRead);
                         }
                     }
