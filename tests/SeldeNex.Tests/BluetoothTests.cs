@@ -16,7 +16,7 @@ public class BluetoothTests
         var packets = new List<byte[]>();
         manager.OnDiscovered += device => found = device;
         manager.OnStateChanged += e => { if (e.BluetoothConnectionState == BluetoothConnectionState.Connected) connected.TrySetResult(); };
-        manager.OnRecived += packet => { lock (packets) packets.Add(packet); };
+        manager.OnReceived += packet => { lock (packets) packets.Add(packet); };
 
         manager.Connect(null!);
         var device = await TestDevice.WaitFor(() => found);

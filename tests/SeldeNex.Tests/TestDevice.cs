@@ -56,8 +56,8 @@ internal sealed class RecordingBluetoothManager : IBluetoothManager
     public BluetoothConnectionState ConnectionState => _device.ConnectionState;
 
     public event Action<BluetoothStateChangedEventArgs> OnStateChanged { add => _device.OnStateChanged += value; remove => _device.OnStateChanged -= value; }
-    public event Action<byte[]> OnRecived { add => _device.OnRecived += value; remove => _device.OnRecived -= value; }
-    public event Action<byte[]> OnShooterProRecived { add => _device.OnShooterProRecived += value; remove => _device.OnShooterProRecived -= value; }
+    public event Action<byte[]> OnReceived { add => _device.OnReceived += value; remove => _device.OnReceived -= value; }
+    public event Action<byte[]> OnShooterProReceived { add => _device.OnShooterProReceived += value; remove => _device.OnShooterProReceived -= value; }
     public event Action<BluetoothDeviceInfo> OnDiscovered { add => _device.OnDiscovered += value; remove => _device.OnDiscovered -= value; }
     public event Action<string> OnError { add => _device.OnError += value; remove => _device.OnError -= value; }
 

@@ -5,7 +5,7 @@ namespace SeldeNex.Components;
 
 public class ToastControl : ComponentBase, IDisposable
 {
-    private readonly List<string> _toastes = [];
+    private readonly List<string> _toasts = [];
     private readonly System.Timers.Timer _timer = new(TimeSpan.FromSeconds(5));
     private int _counter;
 
@@ -13,7 +13,7 @@ public class ToastControl : ComponentBase, IDisposable
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "fixed top-4 left-1/2 -translate-x-1/2 z-[9999] flex flex-col gap-2 w-full max-w-sm px-4 pointer-events-none");
-        foreach (var toast in _toastes)
+        foreach (var toast in _toasts)
         {
             builder.OpenElement(2, "div");
             builder.AddAttribute(3, "class", "pointer-events-auto\r\n                    bg-sky-500 text-white\r\n                    rounded-xl shadow-lg\r\n                    px-4 py-3\r\n                    border border-sky-400\r\n                    backdrop-blur-sm\r\n                    animate-[fadeIn_.2s_ease-out]");
@@ -36,10 +36,10 @@ public class ToastControl : ComponentBase, IDisposable
         await InvokeAsync(() =>
         {
             _counter--;
-            var key = _toastes.FirstOrDefault();
+            var key = _toasts.FirstOrDefault();
             if (key != null)
             {
-                _toastes.Remove(key);
+                _toasts.Remove(key);
             }
             StateHasChanged();
             if (_counter <= 0)
@@ -51,7 +51,7 @@ public class ToastControl : ComponentBase, IDisposable
 
     public async void Show(string message)
     {
-        _toastes.Add(message);
+        _toasts.Add(message);
         await InvokeAsync(StateHasChanged);
 
         if (_counter == 0)

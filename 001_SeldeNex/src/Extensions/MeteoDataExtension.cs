@@ -7,7 +7,7 @@ namespace SeldeNex.Extensions
 {
     public static class MeteoDataExtension
     {
-        private readonly static ushort[] _converterSmoll = [167, 333, 500, 667, 833];
+        private readonly static ushort[] _converterSmall = [167, 333, 500, 667, 833];
 
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace SeldeNex.Extensions
             {
                 int degree = (int)(value / 6);
                var temp = (value % 6);
-                int min = (temp == 0 ? 0 : _converterSmoll[value - (degree * 6) - 1]);
+                int min = (temp == 0 ? 0 : _converterSmall[value - (degree * 6) - 1]);
 
                 return $"{degree}-{(decimal)min / 10:N1}";
             }

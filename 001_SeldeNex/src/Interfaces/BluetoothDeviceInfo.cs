@@ -8,7 +8,7 @@ namespace SeldeNex.Interfaces
 
         public string ServiceUuid { get; set; }
 
-        public string CharacteristicUIID { get; set; }
+        public string CharacteristicUuid { get; set; }
 
         /// <summary>
         /// Formats the last 12 characters as six colon-separated pairs, so "0011AABBCCDD" gives

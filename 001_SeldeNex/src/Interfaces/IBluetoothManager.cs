@@ -3,7 +3,7 @@ using SeldeNex.Enums;
 namespace SeldeNex.Interfaces
 {
     /// <summary>
-    /// SendPacket returns no data. Replies arrive as raw bytes through OnRecived, and state changes
+    /// SendPacket returns no data. Replies arrive as raw bytes through OnReceived, and state changes
     /// arrive through OnStateChanged.
     /// </summary>
     public interface IBluetoothManager : IDisposable
@@ -14,9 +14,9 @@ namespace SeldeNex.Interfaces
 
         event Action<BluetoothStateChangedEventArgs> OnStateChanged;
 
-        event Action<byte[]> OnRecived;
+        event Action<byte[]> OnReceived;
 
-        event Action<byte[]> OnShooterProRecived;
+        event Action<byte[]> OnShooterProReceived;
 
         event Action<BluetoothDeviceInfo> OnDiscovered;
 

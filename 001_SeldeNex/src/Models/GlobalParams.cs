@@ -7,7 +7,7 @@ namespace SeldeNex.Models
         /// </summary>
         public static string Version { get; } = "V 1.29";
         public static string VersionNum { get; } = "29";
-        public static byte BlePtocolVersion { get; } = 6;
+        public static byte BleProtocolVersion { get; } = 6;
 
     }
 

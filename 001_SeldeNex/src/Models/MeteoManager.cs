@@ -38,7 +38,7 @@ namespace SeldeNex.Models
             UpdateShooterProMode(MeteoAppSettings.IsShooterProMode);
 
             _bluetoothManager.OnStateChanged += BluetoothManager_OnStateChanged;
-            _bluetoothManager.OnRecived += BluetoothManager_OnRecived;
+            _bluetoothManager.OnReceived += BluetoothManager_OnReceived;
             _bluetoothManager.OnDiscovered += device => OnDiscovered?.Invoke(device);
             _bluetoothManager.OnError += message => OnBleError?.Invoke(message);
         }
@@ -160,7 +160,7 @@ namespace SeldeNex.Models
         }
 
         /// <summary>A packet is the 8-byte header, then the body: [cmd, ...].</summary>
-        private void BluetoothManager_OnRecived(byte[] packet)
+        private void BluetoothManager_OnReceived(byte[] packet)
         {
             if (packet.Length < 9)
                 return;

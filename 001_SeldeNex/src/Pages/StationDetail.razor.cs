@@ -279,19 +279,19 @@ namespace SeldeNex.Pages
             builder.OpenElement(101, "button");
             // CompassType is 0, 1 or 2 for minutes, hours or degrees. The button whose index
             // equals the stored setting gets the highlighted border.
-            builder.AddAttribute(102, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hadle_ClockChange(0)));
+            builder.AddAttribute(102, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Handle_ClockChange(0)));
             builder.AddAttribute(103, "class", "px-4 py-2 text-sm border-b-2 transition\r\n                   " + (settings.CompassType == 0 ? "border-black dark:border-white text-black dark:text-white" : "border-transparent text-gray-500"));
             builder.AddMarkupContent(104, "\r\n                    Минуты\r\n                ");
             builder.CloseElement();
             builder.AddMarkupContent(105, "\r\n\r\n                ");
             builder.OpenElement(106, "button");
-            builder.AddAttribute(107, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hadle_ClockChange(1)));
+            builder.AddAttribute(107, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Handle_ClockChange(1)));
             builder.AddAttribute(108, "class", "px-4 py-2 text-sm border-b-2 transition\r\n                   " + (settings.CompassType == 1 ? "border-black dark:border-white text-black dark:text-white" : "border-transparent text-gray-500"));
             builder.AddMarkupContent(109, "\r\n                    Часы\r\n                ");
             builder.CloseElement();
             builder.AddMarkupContent(110, "\r\n\r\n                ");
             builder.OpenElement(111, "button");
-            builder.AddAttribute(112, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hadle_ClockChange(2)));
+            builder.AddAttribute(112, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Handle_ClockChange(2)));
             builder.AddAttribute(113, "class", "px-4 py-2 text-sm border-b-2 transition\r\n                   " + (settings.CompassType == 2 ? "border-black dark:border-white text-black dark:text-white" : "border-transparent text-gray-500"));
             builder.AddMarkupContent(114, "\r\n                    Градусы\r\n                ");
             builder.CloseElement();
@@ -850,7 +850,7 @@ namespace SeldeNex.Pages
         /// Leaves the setting as it is and skips the save when the chosen dial is already active.
         /// Blazor re-renders after the click either way.
         /// </summary>
-        private void Hadle_ClockChange(int type)
+        private void Handle_ClockChange(int type)
         {
             if (_AppManager.MeteoManager.MeteoAppSettings.CompassType == type)
                 return;

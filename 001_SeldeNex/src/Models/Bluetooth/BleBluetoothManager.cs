@@ -30,9 +30,9 @@ namespace SeldeNex.Models.Bluetooth
 
 
         public event Action<BluetoothStateChangedEventArgs>? OnStateChanged;
-        public event Action<byte[]>? OnRecived;
+        public event Action<byte[]>? OnReceived;
 
-        public event Action<byte[]>? OnShooterProRecived;
+        public event Action<byte[]>? OnShooterProReceived;
         public event Action<BluetoothDeviceInfo>? OnDiscovered;
         public event Action<string>? OnError;
 
@@ -59,8 +59,8 @@ namespace SeldeNex.Models.Bluetooth
 
             // Both loops run for the whole life of the process. They are background threads, so
             // they never block the app from exiting, and Dispose does not stop them.
-            _threadRecive = new Thread(StartThreadRecive) { IsBackground = true };
-            _threadRecive.Start();
+            _threadReceive = new Thread(StartThreadReceive) { IsBackground = true };
+            _threadReceive.Start();
 
             _threadCheckConnected = new Thread(ThreadCheckConnected) { IsBackground = true };
             _threadCheckConnected.Start();
@@ -232,7 +232,7 @@ namespace SeldeNex.Models.Bluetooth
             {
                 // If the service is not known in advance, it is detected from the two supported
                 // services; a device with neither is left connected but not subscribed.
-                if (_deviceInfo.ServiceUuid == null || _deviceInfo.CharacteristicUIID == null)
+                if (_deviceInfo.ServiceUuid == null || _deviceInfo.CharacteristicUuid == null)
                 {
                     Guid ServiceUUID_FFE0    = Guid.Parse("0000ffe0-0000-1000-8000-00805f9b34fb");
                     Guid serviceUUID_0329 = Guid.Parse("03290000-eab4-dea1-b24e-44ec023874db");
@@ -242,12 +242,12 @@ namespace SeldeNex.Models.Bluetooth
                     if (services.Any(c => c.Id == ServiceUUID_FFE0))
                     {
                         _deviceInfo.ServiceUuid          = ServiceUUID_FFE0.ToString();
-                        _deviceInfo.CharacteristicUIID   = "0000ffe1-0000-1000-8000-00805f9b34fb";
+                        _deviceInfo.CharacteristicUuid   = "0000ffe1-0000-1000-8000-00805f9b34fb";
                     }
                     else if (services.Any(c => c.Id == serviceUUID_0329))
                     {
                         _deviceInfo.ServiceUuid          = serviceUUID_0329.ToString();
-                        _deviceInfo.CharacteristicUIID   = "03290310-EAB4-DEA1-B24E-44EC023874DB";
+                        _deviceInfo.CharacteristicUuid   = "03290310-EAB4-DEA1-B24E-44EC023874DB";
                     }
                     else
                     {
@@ -259,7 +259,7 @@ namespace SeldeNex.Models.Bluetooth
                 if (service == null)
                     return;
 
-                _characteristic = await service.GetCharacteristicAsync(Guid.Parse(_deviceInfo.CharacteristicUIID));
+                _characteristic = await service.GetCharacteristicAsync(Guid.Parse(_deviceInfo.CharacteristicUuid));
                 _characteristic.ValueUpdated += CharacteristicOnValueUpdated;
                 await _characteristic.StartUpdatesAsync();
 
@@ -302,7 +302,7 @@ namespace SeldeNex.Models.Bluetooth
                 : new List<BluetoothDeviceInfo>();
         }
 
-        private readonly Thread _threadRecive;
+        private readonly Thread _threadReceive;
 
         public async Task SendPacket(byte[] data)
         {
@@ -322,7 +322,7 @@ namespace SeldeNex.Models.Bluetooth
             catch { }
         }
 
-        private void StartThreadRecive()
+        private void StartThreadReceive()
         {
             byte[] start_packet = new byte[] { 0xda, 0xa5 };
 
@@ -349,14 +349,14 @@ namespace SeldeNex.Models.Bluetooth
                             if (receivedData.Length == 12 || receivedData.Length == 20)
                             {
                                 // Пакет соответствует размеру, обрабатываем сразу
-                                OnShooterProRecived?.Invoke(receivedData);
+                                OnShooterProReceived?.Invoke(receivedData);
                             }
                             else if (receivedData.Length > 0 && receivedData.Length % 12 == 0 && receivedData.Length % 20 != 0)
                             {
                                 // Это склеенные пакеты 12-байтного размера, разделяем
                                 for (int i = 0; i < receivedData.Length; i += 12)
                                 {
-                                    OnShooterProRecived?.Invoke(receivedData.Skip(i).Take(12).ToArray());
+                                    OnShooterProReceived?.Invoke(receivedData.Skip(i).Take(12).ToArray());
                                 }
                             }
                             else if (receivedData.Length > 0 && receivedData.Length % 20 == 0 && receivedData.Length % 12 != 0)
@@ -364,7 +364,7 @@ namespace SeldeNex.Models.Bluetooth
                                 // Это склеенные пакеты 20-байтного размера, разделяем
                                 for (int i = 0; i < receivedData.Length; i += 20)
                                 {
-                                    OnShooterProRecived?.Invoke(receivedData.Skip(i).Take(20).ToArray());
+                                    OnShooterProReceived?.Invoke(receivedData.Skip(i).Take(20).ToArray());
                                 }
                             }
                             else
@@ -378,7 +378,7 @@ namespace SeldeNex.Models.Bluetooth
                                     byte[] packet20 = _shooterProBuf.Take(20).ToArray();
                                     _shooterProBuf.RemoveRange(0, 20);
 
-                                    OnShooterProRecived?.Invoke(packet20);
+                                    OnShooterProReceived?.Invoke(packet20);
                                 }
                             }
                         }
@@ -405,7 +405,7 @@ namespace SeldeNex.Models.Bluetooth
                                 byte[] packet;
                                 while (TryGetPacket(ref _buf, out packet))
                                 {
-                                    OnRecived?.Invoke(packet);
+                                    OnReceived?.Invoke(packet);
                                 }
                             }
                         }

@@ -15,8 +15,8 @@ namespace SeldeNex.Models.Bluetooth
 
         public event Action<BluetoothStateChangedEventArgs> OnStateChanged;
 
-        public event Action<byte[]> OnRecived;
-        public event Action<byte[]> OnShooterProRecived;
+        public event Action<byte[]> OnReceived;
+        public event Action<byte[]> OnShooterProReceived;
         public event Action<BluetoothDeviceInfo> OnDiscovered;
         public event Action<string> OnError;
 
@@ -55,12 +55,12 @@ namespace SeldeNex.Models.Bluetooth
             if (data[8] == 104)
             {
                 // Command 104 gets a fixed 42-byte reply whose second byte equals its length.
-                OnRecived?.Invoke([01, 42, 00, 01, 00, 00, 00, 00, 0x68, 01, 05, 0xAC, 0x0B, 01, 01, 03, 48, 52, 0x0C, 01, 01, 02, 0x5D, 48, 0x0D, 01, 00, 00, 00, 00, 0x0E, 01, 00, 00, 00, 00, 0x0F, 01, 01, 00, 0x4E, 0x55]);
+                OnReceived?.Invoke([01, 42, 00, 01, 00, 00, 00, 00, 0x68, 01, 05, 0xAC, 0x0B, 01, 01, 03, 48, 52, 0x0C, 01, 01, 02, 0x5D, 48, 0x0D, 01, 00, 00, 00, 00, 0x0E, 01, 00, 00, 00, 00, 0x0F, 01, 01, 00, 0x4E, 0x55]);
             }
             else if (data[8] == 100)
             {
                 // Only this branch ignores byte 0. It answers with a 10-byte acknowledgement.
-                OnRecived?.Invoke([0x01, 0x0A, 0x00, 0x00, 00, 0x02, 00, 00, 0x64, 0x00]);
+                OnReceived?.Invoke([0x01, 0x0A, 0x00, 0x00, 00, 0x02, 00, 00, 0x64, 0x00]);
             }
             else if (data[0] == 0x02 && data[8] == 0x65)
             {
@@ -71,7 +71,7 @@ namespace SeldeNex.Models.Bluetooth
                 temp.AddRange(GetMeteoInfo(0x15, 0x65));
                 temp.AddRange(GetMeteoInfo(0x16, 0x65));
                 temp.AddRange(GetMeteoInfo(0x17, 0x65));
-                OnRecived?.Invoke(temp.ToArray());
+                OnReceived?.Invoke(temp.ToArray());
             }
             else if (data[0] == 0x02 && data[8] == 0x66)
             {
@@ -93,7 +93,7 @@ namespace SeldeNex.Models.Bluetooth
                     temp.AddRange(GetMeteoInfo(0x15, 0x66));
                     temp.AddRange(GetMeteoInfo(0x16, 0x66));
                     temp.AddRange(GetMeteoInfo(0x17, 0x66));
-                    OnRecived?.Invoke(temp.ToArray());
+                    OnReceived?.Invoke(temp.ToArray());
                 }, null, TimeSpan.FromSeconds(0), TimeSpan.FromMilliseconds(200 * period));
 
             }
@@ -102,11 +102,11 @@ namespace SeldeNex.Models.Bluetooth
                 _started_102 = false;
                 // Clearing the flag lets a later 0x66 start a new timer.
                 _timer?.Dispose();
-                OnRecived?.Invoke([0x01, 0x0A, 0, 0, 0, 02, 0x00, 00, 0x67, 0x00]);
+                OnReceived?.Invoke([0x01, 0x0A, 0, 0, 0, 02, 0x00, 00, 0x67, 0x00]);
             }
             else if (data[0] == 0x02 && data[8] == 0x68)
             {
-                OnRecived?.Invoke([0x01, 0x0A, 0, 0, 0, 02, 0x00, 00, 0x68, 0x00]);
+                OnReceived?.Invoke([0x01, 0x0A, 0, 0, 0, 02, 0x00, 00, 0x68, 0x00]);
             }
         }
 

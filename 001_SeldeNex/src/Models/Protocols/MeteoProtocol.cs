@@ -20,9 +20,9 @@ namespace SeldeNex.Models.Protocols
         /// Body is three bytes, so the length field is 3; the argument order is part of the wire
         /// format.
         /// </summary>
-        public static byte[] COMMAND_102(byte kooficient, byte slaveNumber)
+        public static byte[] COMMAND_102(byte period, byte slaveNumber)
         {
-            return BuildPacket(new byte[] { 0x66, kooficient, slaveNumber }, 2);
+            return BuildPacket(new byte[] { 0x66, period, slaveNumber }, 2);
         }
 
         public static byte[] COMMAND_103(byte slaveNumber)
