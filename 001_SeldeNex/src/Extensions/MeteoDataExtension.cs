@@ -1,7 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Reflection.PortableExecutable;
-using System.Runtime;
 
 namespace SeldeNex.Extensions
 {

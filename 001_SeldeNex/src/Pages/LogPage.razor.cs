@@ -1,24 +1,10 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.Maui.LifecycleEvents;
-using Microsoft.AspNetCore.Components.Forms;
-using SeldeNex.Models;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Microsoft.Maui.Storage;
-
-
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json.Serialization;
-using System.Text.Json;
-using static System.Net.Mime.MediaTypeNames;
-
 
 namespace SeldeNex.Pages
 {
-    [Microsoft.AspNetCore.Components.Route("/LogPage")]
+    [Route("/LogPage")]
     public class LogPage : ComponentBase
     {
         private const string HeaderTitleMarkup = "<h3 class=\"text-xl\">Обновление программы</h3>\r\n\r\n        ";
@@ -66,7 +52,7 @@ namespace SeldeNex.Pages
             builder.OpenElement(7, "button");
             builder.AddAttribute(8, "class", "inline-flex items-center justify-center w-10 h-10 border border-gray-300 dark:border-gray-600 rounded-lg bg-transparent hover:bg-gray-200 dark:hover:bg-gray-700 transition-colors duration-200");
             // Passing this as the receiver makes the component re-render after the handler runs.
-            builder.AddAttribute<MouseEventArgs>(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Handle_Exit));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Handle_Exit));
             builder.AddMarkupContent(10, CloseIconMarkup);
             builder.CloseElement();
 
@@ -81,7 +67,6 @@ namespace SeldeNex.Pages
             builder.CloseElement();
         }
 
-        #region APPAUTO DI PROPERTIES
         [Inject] private NavigationManager _NavigationManager { get; set; }
         private void Handle_Exit()
         {
@@ -89,6 +74,5 @@ namespace SeldeNex.Pages
             // the host page.
             _NavigationManager.NavigateTo("/stations", false);
         }
-        #endregion DI INITIALIZATION
     }
 }

@@ -645,7 +645,7 @@ namespace SeldeNex.Pages
         /// A non-bool or missing value counts as unchecked. Turning this on clears the
         /// device-referenced flag so only one hand source is active.
         /// </summary>
-        private void Handle_CompassDirectionClick(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+        private void Handle_CompassDirectionClick(ChangeEventArgs e)
         {
             _showCompassDirection = e.Value is bool b && b;
             if (_showCompassDirection)
@@ -656,7 +656,7 @@ namespace SeldeNex.Pages
         /// Mirror of Handle_CompassDirectionClick: turning this on clears the north-referenced
         /// flag.
         /// </summary>
-        private void Handle_CompassDirectionByDeviceClick(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+        private void Handle_CompassDirectionByDeviceClick(ChangeEventArgs e)
         {
             _showCompassDirectionByDevice = e.Value is bool b && b;
             if (_showCompassDirectionByDevice)
@@ -670,17 +670,17 @@ namespace SeldeNex.Pages
         /// </summary>
         private static string GetCurrentDeviceTypeName()
         {
-            var idiom = Microsoft.Maui.Devices.DeviceInfo.Current.Idiom;
+            var idiom = DeviceInfo.Current.Idiom;
 
-            if (idiom == Microsoft.Maui.Devices.DeviceIdiom.Phone)
+            if (idiom == DeviceIdiom.Phone)
                 return "телефона";
-            else if (idiom == Microsoft.Maui.Devices.DeviceIdiom.Tablet)
+            else if (idiom == DeviceIdiom.Tablet)
                 return "планшета";
-            else if (idiom == Microsoft.Maui.Devices.DeviceIdiom.Desktop)
+            else if (idiom == DeviceIdiom.Desktop)
                 return "компьютера";
-            else if (idiom == Microsoft.Maui.Devices.DeviceIdiom.TV)
+            else if (idiom == DeviceIdiom.TV)
                 return "телевизора";
-            else if (idiom == Microsoft.Maui.Devices.DeviceIdiom.Watch)
+            else if (idiom == DeviceIdiom.Watch)
                 return "часов";
 
             return "устройства";
@@ -737,7 +737,7 @@ namespace SeldeNex.Pages
         /// Same effect as the _isEnabled setter, but driven by ChangeEventArgs. A non-bool value
         /// counts as false, which means sleep.
         /// </summary>
-        private void OnSleepChanged(Microsoft.AspNetCore.Components.ChangeEventArgs e)
+        private void OnSleepChanged(ChangeEventArgs e)
         {
             if (_AppManager.SelectedMeteo == null)
                 return;

@@ -44,8 +44,8 @@ namespace SeldeNex.Models.Bluetooth
         /// concurrent queue is the only handoff between them.
         /// </summary>
         private readonly ConcurrentQueue<Memory<byte>> _queue = new ConcurrentQueue<Memory<byte>>();
-        private System.Collections.Generic.List<byte> _buf = new System.Collections.Generic.List<byte>();
-        private System.Collections.Generic.List<byte> _shooterProBuf = new System.Collections.Generic.List<byte>();
+        private List<byte> _buf = new List<byte>();
+        private List<byte> _shooterProBuf = new List<byte>();
 
         public BleBluetoothManager()
         {
@@ -98,7 +98,7 @@ namespace SeldeNex.Models.Bluetooth
                     await Application.Current.MainPage.DisplayAlert(
                         "Bluetooth",
                         "Не включен Bluetooth адаптер",
-                        "ok"); ;
+                        "ok");
                     OnStateChanged?.Invoke(new BluetoothStateChangedEventArgs(BluetoothConnectionState.ErrorOccured));
                 }
                 return;
@@ -184,8 +184,8 @@ namespace SeldeNex.Models.Bluetooth
         {
             // Сброс буферов при ошибке
             _queue.Clear();
-            _buf = new System.Collections.Generic.List<byte>();
-            _shooterProBuf = new System.Collections.Generic.List<byte>();
+            _buf = new List<byte>();
+            _shooterProBuf = new List<byte>();
 
             if (_characteristic != null)
                 _characteristic.ValueUpdated -= CharacteristicOnValueUpdated;
@@ -217,8 +217,8 @@ namespace SeldeNex.Models.Bluetooth
         {
             // Сброс буферов при отключении
             _queue.Clear();
-            _buf = new System.Collections.Generic.List<byte>();
-            _shooterProBuf = new System.Collections.Generic.List<byte>();
+            _buf = new List<byte>();
+            _shooterProBuf = new List<byte>();
 
             if (_characteristic != null)
                 _characteristic.ValueUpdated -= CharacteristicOnValueUpdated;
@@ -418,7 +418,7 @@ namespace SeldeNex.Models.Bluetooth
             }
         }
 
-        private int FindSequence(System.Collections.Generic.List<byte> list, byte[] sequence)
+        private int FindSequence(List<byte> list, byte[] sequence)
         {
             for (int i = 0; i < list.Count - sequence.Length + 1; i++)
             {
@@ -430,7 +430,7 @@ namespace SeldeNex.Models.Bluetooth
             return -1;
         }
 
-        private int FindSequenceLast(System.Collections.Generic.List<byte> list, byte[] sequence)
+        private int FindSequenceLast(List<byte> list, byte[] sequence)
         {
             for (int i = list.Count - sequence.Length; i >= 0; i--)
             {
@@ -442,7 +442,7 @@ namespace SeldeNex.Models.Bluetooth
             return -1;
         }
 
-        private bool TryGetPacket(ref System.Collections.Generic.List<byte> buf, out byte[] packet)
+        private bool TryGetPacket(ref List<byte> buf, out byte[] packet)
         {
             packet = new byte[1];
 
