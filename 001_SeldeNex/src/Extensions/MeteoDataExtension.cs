@@ -31,9 +31,8 @@ namespace SeldeNex.Extensions
         {
             try
             {
-                int degree = (int)(value / 6);
-               var temp = (value % 6);
-                int min = (temp == 0 ? 0 : _converterSmall[value - (degree * 6) - 1]);
+                int degree = value / 6;
+                int min = (value % 6 == 0 ? 0 : _converterSmall[value - (degree * 6) - 1]);
 
                 return $"{degree}-{(decimal)min / 10:N1}";
             }
@@ -52,9 +51,7 @@ namespace SeldeNex.Extensions
         {
             try
             {
-                var result = (float)value / 30f;
-
-                return result.ToString("N0");
+                return (value / 30f).ToString("N0");
             }
             catch (Exception e)
             {

@@ -132,14 +132,13 @@ namespace SeldeNex.Models
 
 
         /// <summary>
-        /// Theme is updated in memory first, then persisted through AppPreferencesService.
+        /// Theme is updated in memory first, then AppPreferencesService colours the system bars.
         /// </summary>
         public async void ChangeTheme(ThemeEnum theme)
         {
 
             Theme = theme;
-            var AppPreferencesService = new AppPreferencesService();
-            AppPreferencesService.ChangeTheme(theme);
+            new AppPreferencesService().ChangeTheme(theme);
         }
 
         private async Task InitInternetMeteoDebugAsync()

@@ -777,7 +777,7 @@ namespace SeldeNex.Pages
             {
                 // Only readings with wind speed strictly above 0.4 are charted, so 0.4 itself is
                 // skipped; averages below are updated for every reading.
-                if (_jsModule != null && (_AppManager.SelectedMeteo.WindSpeed > 0.4m) && _jsModule != null)
+                if (_jsModule != null && (_AppManager.SelectedMeteo.WindSpeed > 0.4m))
                 {
                     await _jsModule.InvokeVoidAsync("AddDataToChart",
                         _AppManager.SelectedMeteo.WindSpeed,
@@ -861,12 +861,11 @@ namespace SeldeNex.Pages
 
         /// <summary>
         /// Toggle: if this module is the one being voiced, clearing VoiceMeteo stops it; otherwise
-        /// voice switches to this module. The ids are compared as int? so that two nulls compare
-        /// equal.
+        /// voice switches to this module. Two null ids compare equal.
         /// </summary>
         private async Task Handle_VoiceClick()
         {
-            if ((int?)_AppManager.SelectedMeteo?.Id == (int?)_AppManager.MeteoManager.VoiceMeteo?.Id)
+            if (_AppManager.SelectedMeteo?.Id == _AppManager.MeteoManager.VoiceMeteo?.Id)
                 _AppManager.MeteoManager.VoiceMeteo = null;
             else
                 _AppManager.MeteoManager.StartVoice(_AppManager.SelectedMeteo);

@@ -50,8 +50,7 @@ public class MauiGeolocationService
         try
         {
             // 3) Фолбэк — последние известные координаты
-            var last = await Geolocation.Default.GetLastKnownLocationAsync();
-            return last;
+            return await Geolocation.Default.GetLastKnownLocationAsync();
         }
         catch
         {
