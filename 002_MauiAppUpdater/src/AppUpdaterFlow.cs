@@ -135,14 +135,14 @@ public sealed class AppUpdaterFlow
             });
         }
 
-        return await Task.FromResult(Publish(new UpdateFlowState
+        return Publish(new UpdateFlowState
         {
             Stage = UpdateFlowStage.ReadyToDownload,
             Message = "Разрешение выдано. Можно скачивать обновление.",
             Request = _lastRequest,
             CheckResponse = _lastCheck,
             PermissionState = permission
-        }));
+        });
     }
 
     public async Task<UpdateFlowState> OpenInstallPermissionSettingsAsync()

@@ -45,7 +45,7 @@ internal static class TestDevice
     }
 }
 
-/// <summary>The first commit's TestBluetoothManager, recording each command frame sent to it.</summary>
+/// <summary>The app's TestBluetoothManager, recording each command frame sent to it.</summary>
 internal sealed class RecordingBluetoothManager : IBluetoothManager
 {
     private readonly TestBluetoothManager _device = new();
