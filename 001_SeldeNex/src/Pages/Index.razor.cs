@@ -218,11 +218,11 @@ namespace SeldeNex.Pages
         protected override async Task OnParametersSetAsync()
         {
             _AppManager.MeteoManager.OnConnectionStateChanged -= Handle_OnConnectStateChange;
-            _AppManager.MeteoManager.OnDiscovered -= MeteoManagerOnOnDiscovered;
+            _AppManager.MeteoManager.OnDiscovered -= Handle_OnDiscovered;
             _AppManager.MeteoManager.OnBleError -= Handle_OnBleError;
 
             _AppManager.MeteoManager.OnConnectionStateChanged += Handle_OnConnectStateChange;
-            _AppManager.MeteoManager.OnDiscovered += MeteoManagerOnOnDiscovered;
+            _AppManager.MeteoManager.OnDiscovered += Handle_OnDiscovered;
             _AppManager.MeteoManager.OnBleError += Handle_OnBleError;
 
             _myDevices = _AppManager.MeteoManager.GetDevicesList()
@@ -257,7 +257,7 @@ namespace SeldeNex.Pages
             return Task.CompletedTask;
         }
 
-        private void MeteoManagerOnOnDiscovered(BluetoothDeviceInfo dev)
+        private void Handle_OnDiscovered(BluetoothDeviceInfo dev)
         {
             _discoveredDevices.Add(new BDIViewModel { Device = dev });
             InvokeAsync(StateHasChanged);
@@ -293,7 +293,7 @@ namespace SeldeNex.Pages
         public void Dispose()
         {
             _AppManager.MeteoManager.OnConnectionStateChanged -= Handle_OnConnectStateChange;
-            _AppManager.MeteoManager.OnDiscovered -= MeteoManagerOnOnDiscovered;
+            _AppManager.MeteoManager.OnDiscovered -= Handle_OnDiscovered;
             _AppManager.MeteoManager.OnBleError -= Handle_OnBleError;
         }
 
